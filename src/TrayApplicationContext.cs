@@ -419,7 +419,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     /// A single ampersand marks a mnemonic in menu text, so names and status text double it to show
     /// it literally.
     /// </summary>
-    private static string MenuText(string text) => text.Replace("&", "&&", StringComparison.Ordinal);
+    private static string MenuText(string text) => text.Replace("&", "&&");
 
     private void ConfirmUnpair(PairedMac mac)
     {

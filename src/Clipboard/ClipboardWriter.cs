@@ -82,7 +82,7 @@ internal static class ClipboardWriter
     {
         // CRLF is collapsed first so existing pairs aren't doubled: "a\r\nb\nc" becomes
         // "a\r\nb\r\nc", not "a\r\r\nb\r\nc".
-        return text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace("\n", "\r\n", StringComparison.Ordinal);
+        return text.Replace("\r\n", "\n").Replace("\n", "\r\n");
     }
 
     /// <summary>

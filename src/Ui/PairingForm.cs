@@ -59,7 +59,7 @@ internal sealed class PairingForm : Form
     {
         Dock = DockStyle.Fill,
         ColumnCount = 1,
-        RowCount = 4,
+        RowCount = 5,
         Margin = Padding.Empty,
     };
 
@@ -92,9 +92,17 @@ internal sealed class PairingForm : Form
     private readonly TextBox addressBox = new()
     {
         Anchor = AnchorStyles.Left | AnchorStyles.Right,
-        PlaceholderText = "Mac name or address, e.g. 192.168.1.20:52801",
         Visible = false,
         Margin = new Padding(0, 6, 0, 0),
+    };
+
+    // Shown under the address box in place of a placeholder, which Windows Forms on net48 lacks.
+    private readonly Label addressHint = new()
+    {
+        AutoSize = true,
+        Text = "Mac name or address, e.g. 192.168.1.20:52801",
+        ForeColor = SystemColors.GrayText,
+        Visible = false,
     };
 
     private readonly TableLayoutPanel codePanel = new()
@@ -160,6 +168,7 @@ internal sealed class PairingForm : Form
         addressLink.LinkClicked += (_, _) =>
         {
             addressBox.Visible = true;
+            addressHint.Visible = true;
             addressLink.Visible = false;
             addressBox.Focus();
         };
@@ -174,6 +183,8 @@ internal sealed class PairingForm : Form
         choosePanel.Controls.Add(searchingLabel, 0, 1);
         choosePanel.Controls.Add(addressLink, 0, 2);
         choosePanel.Controls.Add(addressBox, 0, 3);
+        choosePanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        choosePanel.Controls.Add(addressHint, 0, 4);
 
         codePanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         codePanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -660,6 +671,9 @@ internal sealed class PairingForm : Form
             LogicalToDeviceUnits(100),
             macList.ClientSize.Width - statusWidth - 2);
     }
+
+    // Mono's Windows Forms has no LogicalToDeviceUnits; the form's own DPI scale does the same.
+    private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * CurrentAutoScaleDimensions.Width / 96f);
 
     private void UpdateButtons()
     {
