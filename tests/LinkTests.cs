@@ -148,7 +148,7 @@ public sealed class LinkTests : IAsyncLifetime, ILinkLog
     {
         MdnsDiscovery discovery = new(this);
 
-        DiscoveredMac closed = (await discovery.DiscoverAsync(TimeSpan.FromSeconds(1), null, default)).Single();
+        DiscoveredMac closed = (await discovery.DiscoverAsync(TimeSpan.FromSeconds(1), null, default)).Single(m => m.Id == mac.Id);
         mac.PairingOpen = true;
         DiscoveredMac open = (await discovery.DiscoverAsync(TimeSpan.FromSeconds(5), mac.Id, default)).Single();
 

@@ -40,7 +40,6 @@ public sealed class MacStandIn : IDisposable
         listener.Start();
         _ = AcceptAsync();
         _ = AnswerAsync();
-        Say($"{name} listening on port {Port}, id {Id}");
     }
 
     public event Action<string>? Said;
@@ -56,6 +55,7 @@ public sealed class MacStandIn : IDisposable
         using MacStandIn mac = new(args.Length > 0 ? args[0] : "mac-state", args.Length > 1 ? args[1] : "Test Mac",
             args.Length > 2 ? int.Parse(args[2]) : LinkEndpoint.DefaultPort);
         mac.Said += Console.WriteLine;
+        Console.WriteLine($"listening on port {mac.Port}, id {mac.Id}");
         Console.WriteLine("commands: open, close, confirm, cancel, text <words, \\n for a new line>, png <file>, unpair, forget, quit");
         for (string? line; (line = Console.ReadLine()) is not null and not "quit";)
         {

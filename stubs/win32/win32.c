@@ -214,6 +214,7 @@ int main(int argc, char **argv) {
   } else if (!strcmp(what, "hold")) {
     printf("holding the clipboard for %s s\n", argv[2] ? argv[2] : "10");
     fflush(stdout);
+    Notify(); /* as an app would that copies, then opens the clipboard again at once */
     sleep(argv[2] ? atoi(argv[2]) : 10);
   }
   CloseClipboard();
