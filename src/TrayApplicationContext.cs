@@ -411,8 +411,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
 
     private static ToolStripMenuItem StatusLine(string text)
     {
-        ToolStripMenuItem item = new(MenuText(text)) { Enabled = false };
-        return item;
+        return new ToolStripMenuItem(MenuText(text)) { Enabled = false };
     }
 
     /// <summary>

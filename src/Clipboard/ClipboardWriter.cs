@@ -19,7 +19,7 @@ internal enum ClipboardWriteOutcome
 }
 
 /// <summary>
-/// Builds RDP-ready clipboard formats from phone clips and writes them to
+/// Builds RDP-ready clipboard formats from Mac clips and writes them to
 /// the Windows clipboard via the classic Win32 API.
 /// </summary>
 internal static class ClipboardWriter

@@ -231,7 +231,7 @@ internal sealed class PairingForm : Form
         GoTo(Step.Choose);
     }
 
-    /// <summary>Raised when pairing completes. The handler stores the paired Mac.</summary>
+    /// <summary>Raised when pairing completes. The handler announces the paired Mac.</summary>
     public event EventHandler<PairedMac>? Paired;
 
     protected override void OnShown(EventArgs e)
