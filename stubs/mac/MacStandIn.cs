@@ -78,7 +78,7 @@ public sealed class MacStandIn : IDisposable
                 p.Confirmed(here: true);
                 break;
             case "cancel" when pairing is { } p:
-                await p.Connection.SendAsync(LinkProtocol.Message("cancel"));
+                await SendLastAsync(p.Connection, "cancel");
                 p.Connection.Dispose();
                 break;
             case "text":
@@ -92,7 +92,7 @@ public sealed class MacStandIn : IDisposable
                 {
                     if (words[0] == "unpair")
                     {
-                        await link.Value.SendAsync(LinkProtocol.Message("unpair"));
+                        await SendLastAsync(link.Value, "unpair");
                     }
 
                     link.Value.Dispose();
@@ -122,6 +122,18 @@ public sealed class MacStandIn : IDisposable
         }
 
         pairing?.Connection.Dispose();
+    }
+
+    /// <summary>Sends a message the PC answers by closing the connection, which may end the send here first.</summary>
+    private static async Task SendLastAsync(LinkConnection connection, string type)
+    {
+        try
+        {
+            await connection.SendAsync(LinkProtocol.Message(type));
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException)
+        {
+        }
     }
 
     private static RSA LoadKey(string path)
@@ -210,6 +222,15 @@ public sealed class MacStandIn : IDisposable
                 }
             }
 
+            // Linked before the welcome, so a command right after the PC shows it connected reaches it.
+            if (refusal is null && pc.Mode != "pair")
+            {
+                lock (linked)
+                {
+                    linked[pc.Id] = connection;
+                }
+            }
+
             if (refusal is not null)
             {
                 Say($"refused {pc.Name}: {refusal}");
@@ -233,11 +254,6 @@ public sealed class MacStandIn : IDisposable
 
     private async Task LinkAsync(LinkConnection connection, PeerHello pc)
     {
-        lock (linked)
-        {
-            linked[pc.Id] = connection;
-        }
-
         Say("connected " + pc.Name);
         while (await connection.ReceiveAsync() is { } message)
         {
