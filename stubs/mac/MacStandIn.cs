@@ -220,14 +220,13 @@ public sealed class MacStandIn : IDisposable
                 {
                     pairing = new Pairing(this, connection, pc);
                 }
-            }
-
-            // Linked before the welcome, so a command right after the PC shows it connected reaches it.
-            if (refusal is null && pc.Mode != "pair")
-            {
-                lock (linked)
+                else if (refusal is null)
                 {
-                    linked[pc.Id] = connection;
+                    // Linked before the welcome, so a command right after the PC shows it connected reaches it.
+                    lock (linked)
+                    {
+                        linked[pc.Id] = connection;
+                    }
                 }
             }
 
